@@ -302,6 +302,15 @@ public partial class ActiveWeapon : NetworkBehaviour
         SetActiveWeaponSlot(newSlot, true);
     }
 
+    void SetActiveWeaponSlot(Transform activeSlot, bool isActive)
+    {
+        // The given slot shows as the flag says, every other slot the opposite.
+        foreach (Transform slot in weaponSlots)
+        {
+            slot.gameObject.SetActive(slot == activeSlot ? isActive : !isActive);
+        }
+    }
+
     public enum WeaponSlots
     {
         /// <summary>

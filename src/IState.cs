@@ -1,0 +1,8 @@
+public interface IState
+{
+    void Enter();
+
+    void Update();
+
+    void Exit();
+}
