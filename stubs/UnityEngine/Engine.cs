@@ -120,7 +120,7 @@ namespace UnityEngine
         public static float fixedDeltaTime => 0.02f;
     }
 
-    public enum KeyCode { E, G, H, Alpha1, Alpha2, Mouse0, Mouse1 }
+    public enum KeyCode { E, G, H, Alpha1, Alpha2 }
 
     // The input device: what is held (buttons, KeyCode names, Mouse0 and Mouse1) and what each axis reads.
     public static class Input
