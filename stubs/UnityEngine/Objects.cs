@@ -30,9 +30,8 @@ namespace UnityEngine
                 foreach (FieldInfo field in from.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
                     field.SetValue(to, Remap(field.GetValue(from), copies));
             }
-            if (copy.inScene)
-                foreach (MonoBehaviour behaviour in copy.GetComponentsInChildren<MonoBehaviour>())
-                    Engine.Awake(behaviour);
+            foreach (MonoBehaviour behaviour in copy.GetComponentsInChildren<MonoBehaviour>())
+                Engine.Awake(behaviour);
             return copy;
         }
 
