@@ -3,7 +3,7 @@ using UnityEngine;
 
 /// <summary>
 /// Server-owned health; when it reaches zero the owning client asks the server to refill it and
-/// move the player to the first start position.
+/// move the player to the first start position. The server refuses while health is above zero.
 /// </summary>
 public class Health : NetworkBehaviour
 {
@@ -44,6 +44,10 @@ public class Health : NetworkBehaviour
     [Command]
     private void CmdRestoreHealth()
     {
+        if (sync_health > 0)
+        {
+            return;
+        }
         sync_health = 100f;
         TransferPlayer();
     }

@@ -2,7 +2,7 @@ using Mirror;
 using UnityEngine;
 
 /// <summary>
-/// Server-side trigger that spawns a weapon for a player entering it.
+/// Server-side trigger that spawns a weapon for a player entering it and equips it.
 /// </summary>
 public class PickupWeapon : NetworkBehaviour
 {
@@ -19,10 +19,9 @@ public class PickupWeapon : NetworkBehaviour
             if (identity != null)
             {
                 GameObject weaponObject = Instantiate(weaponPrefab.gameObject);
-                // This registers the new weapon as the connection's player object before spawning
-                // it.
-                NetworkServer.AddPlayerForConnection(identity.connectionToClient, weaponObject);
                 NetworkServer.Spawn(weaponObject);
+                // The player equips the new weapon, which gives its connection authority over it.
+                other.gameObject.GetComponent<ActiveWeapon>().Equip(weaponObject.GetComponent<RaycastWeapon>());
                
                 
                 Debug.Log("Weapon spawned");

@@ -182,11 +182,12 @@ public class GameTests
     [Theory]
     [InlineData(100, 100, true)]
     [InlineData(25, 75, false)]
-    public void DeathRestoresHealthAndMovesThePlayerToTheStart(float damage, float left, bool moved)
+    public void OnlyDeathRestoresHealthAndMovesThePlayerToTheStart(float damage, float left, bool moved)
     {
         Step("30 Vertical=1");
         Step("40");
         Vector3 walked = player.position;
+        typeof(Health).GetMethod("CmdRestoreHealth", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(health, null);
         health.AddDamage(damage);
         Step("1");
         Assert.Equal(left, health.sync_health);
@@ -237,13 +238,16 @@ public class GameTests
     }
 
     [Fact]
-    public void OnlyAPlayerEnteringThePickupMakesTheServerSpawnAWeapon()
+    public void OnlyAPlayerEnteringThePickupGetsANewWeaponEquipped()
     {
+        RaycastWeapon old = weapon;
         scene.crate.velocity = new Vector3(-10, 0, 0);
         Step("60");
-        Assert.Equal(1, Weapons);
+        Assert.Same(old, weapon);
         Step("60 Horizontal=-1");
-        Assert.Equal(2, Weapons);
+        Assert.NotSame(old, weapon);
+        Assert.Same(activeWeapon.weaponSlots[0], weapon.transform.parent);
+        Assert.Equal(1, Weapons);
     }
 
     [Fact]
