@@ -30,7 +30,7 @@ namespace Mirror
 
     public class NetworkIdentity : MonoBehaviour
     {
-        internal bool spawned;
+        internal bool spawned => NetworkServer.spawned.Contains(this);
         public NetworkConnectionToClient connectionToClient { get; internal set; }
         public void AssignClientAuthority(NetworkConnectionToClient conn) => connectionToClient = conn;
     }
@@ -73,7 +73,6 @@ namespace Mirror
         {
             NetworkIdentity identity = obj.GetComponent<NetworkIdentity>();
             if (identity.spawned) return;
-            identity.spawned = true;
             spawned.Add(identity);
             foreach (NetworkBehaviour behaviour in obj.GetComponentsInChildren<NetworkBehaviour>())
             {
@@ -84,9 +83,7 @@ namespace Mirror
 
         public static void Destroy(GameObject obj)
         {
-            NetworkIdentity identity = obj.GetComponent<NetworkIdentity>();
-            identity.spawned = false;
-            spawned.Remove(identity);
+            spawned.Remove(obj.GetComponent<NetworkIdentity>());
             UnityEngine.Object.Destroy(obj);
         }
 
