@@ -47,6 +47,8 @@ public class GameScene
     }
 
     public GameObject player => NetworkServer.localConnection.identity.gameObject;
+    public static Transform[] Tracers => Object.FindObjectsOfType<Transform>().Where(t => t.name == "Tracer(Clone)").ToArray();
+    public static int Weapons => Object.FindObjectsOfType<RaycastWeapon>(true).Length;
 
     /// <summary>Starts the host: the player joins, and the server spawns the scene's networked objects.</summary>
     public void Host()
@@ -89,12 +91,11 @@ public class GameScene
         var activeWeapon = player.GetComponent<ActiveWeapon>();
         RaycastWeapon weapon = activeWeapon.GetActiveWeapon();
         int slot = System.Array.FindIndex(activeWeapon.weaponSlots, s => s.gameObject.activeSelf);
-        int bullets = Object.FindObjectsOfType<Transform>().Count(t => t.name == "Tracer(Clone)");
         return $"t={Time.time:F2} pos={player.transform.position} yaw={player.transform.eulerAngles.y:F1} "
             + $"axes=({aim.xState.Value:F1}, {aim.yState.Value:F1}) health={player.GetComponent<Health>().sync_health} "
-            + $"weapon={(weapon ? weapon.name : "none")} slot={(slot < 0 ? "none" : slot.ToString())} bullets={bullets} "
+            + $"weapon={(weapon ? weapon.name : "none")} slot={(slot < 0 ? "none" : slot.ToString())} bullets={Tracers.Length} "
             + $"hits={(weapon ? weapon.hitEffect.emitCount : 0)} target={target.sync_health} crate={crate.transform.position} "
-            + $"weapons={Object.FindObjectsOfType<RaycastWeapon>(true).Length}";
+            + $"weapons={Weapons}";
     }
 
     static BoxCollider Box(string name, Vector3 position, Vector3 size)

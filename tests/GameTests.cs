@@ -25,8 +25,6 @@ public class GameTests
     RaycastWeapon weapon => activeWeapon.GetActiveWeapon();
     ThridPersonAimController aim => scene.player.GetComponent<ThridPersonAimController>();
     Health health => scene.player.GetComponent<Health>();
-    static Transform[] Tracers => UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == "Tracer(Clone)").ToArray();
-    static int Weapons => UnityEngine.Object.FindObjectsOfType<RaycastWeapon>(true).Length;
 
     void Step(string line) => Assert.True(scene.Step(line));
 
@@ -120,7 +118,7 @@ public class GameTests
     public void HoldingFire1FiresAtTheFireRateUntilReleased()
     {
         Step("1 Fire1");
-        Assert.Single(Tracers);
+        Assert.Single(GameScene.Tracers);
         Step("26 Fire1");
         Assert.Equal(5, weapon.muzzleFlash.emitCount);
         Step("30");
@@ -148,7 +146,7 @@ public class GameTests
         Step("29");
         Transform muzzle = weapon.raycastOrigin.transform;
         // After 0.5 s: half of v*t left by a drag of 0.5, and 0.5*g*t*t down.
-        Near(muzzle.position + muzzle.forward * 2.5f + new Vector3(0, -1.225f, 0), Tracers.Single().position);
+        Near(muzzle.position + muzzle.forward * 2.5f + new Vector3(0, -1.225f, 0), GameScene.Tracers.Single().position);
     }
 
     [Theory]
@@ -162,8 +160,8 @@ public class GameTests
         Step("1 Fire1");
         Step("44");
         Assert.Equal(1, weapon.hitEffect.emitCount);
-        Assert.Equal(flying, Tracers.Length);
-        Assert.All(Tracers, t => Assert.True(t.position.z < 18));
+        Assert.Equal(flying, GameScene.Tracers.Length);
+        Assert.All(GameScene.Tracers, t => Assert.True(t.position.z < 18));
     }
 
     [Fact]
@@ -207,7 +205,7 @@ public class GameTests
         Assert.NotSame(old, weapon);
         Assert.False(old);
         Assert.Same(activeWeapon.weaponSlots[0], weapon.transform.parent);
-        Assert.Equal(1, Weapons);
+        Assert.Equal(1, GameScene.Weapons);
     }
 
     [Fact]
@@ -247,7 +245,7 @@ public class GameTests
         Step("60 Horizontal=-1");
         Assert.NotSame(old, weapon);
         Assert.Same(activeWeapon.weaponSlots[0], weapon.transform.parent);
-        Assert.Equal(1, Weapons);
+        Assert.Equal(1, GameScene.Weapons);
     }
 
     [Fact]
