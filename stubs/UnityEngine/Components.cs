@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine, not the engine itself: the camera, the animator (it keeps its
-// parameters and the state last played) and particle systems (they count what they emit).
+// parameters; Play draws nothing) and particle systems (they count what they emit).
 using System.Collections.Generic;
 using System.Linq;
 
@@ -13,14 +13,13 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         readonly Dictionary<int, object> parameters = new Dictionary<int, object>();
-        internal string state;
 
         public static int StringToHash(string name) => name.GetHashCode();
         public void SetFloat(int id, float value) => parameters[id] = value;
         public void SetBool(int id, bool value) => parameters[id] = value;
         public float GetFloat(string name) => parameters.TryGetValue(StringToHash(name), out object value) ? (float)value : 0;
         public bool GetBool(string name) => parameters.TryGetValue(StringToHash(name), out object value) && (bool)value;
-        public void Play(string stateName, int layer, float normalizedTime) => state = stateName;
+        public void Play(string stateName, int layer, float normalizedTime) { }
     }
 
     public class ParticleSystem : Component
