@@ -10,7 +10,7 @@ public partial class ActiveWeapon : NetworkBehaviour
     public RaycastWeapon eqWeapon;
 
     public Transform[] weaponSlots;
-    private Queue<KeyValuePair<double, PlayerCapture>> captureDictionary = new Queue<KeyValuePair<double, PlayerCapture>>();
+    private Queue<KeyValuePair<double, PlayerCapture>> captureHistory = new Queue<KeyValuePair<double, PlayerCapture>>();
     public LagCompensationSettings lagCompensationSettings = new LagCompensationSettings();
 
     private double lastCaptureTime;
@@ -39,7 +39,7 @@ public partial class ActiveWeapon : NetworkBehaviour
 
         // Keeps at most 10 captures, stamped with server local time, so with a 0.01 s interval the
         // history spans about 0.1 s.
-        LagCompensation.Insert(captureDictionary, 10, NetworkTime.localTime, capture);
+        LagCompensation.Insert(captureHistory, 10, NetworkTime.localTime, capture);
     }
 
      /// <summary>
@@ -150,7 +150,7 @@ public partial class ActiveWeapon : NetworkBehaviour
 
     void DrawGizmo()
     {
-        foreach (var capture in captureDictionary)
+        foreach (var capture in captureHistory)
         {
             Debug.DrawLine(capture.Value.position, capture.Value.position + new Vector3(0, 1, 0), Color.green, 10.0f);
         }
