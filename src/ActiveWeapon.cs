@@ -2,7 +2,6 @@ using UnityEngine;
 using Mirror;
 using System.Collections.Generic;
 using System;
-using static ActiveWeapon;
 
 public partial class ActiveWeapon : NetworkBehaviour
 {
@@ -250,7 +249,7 @@ public partial class ActiveWeapon : NetworkBehaviour
         eqWeapon.recoil.rigController = anim;
 
         NetworkIdentity identity = transform.gameObject.GetComponentInParent<NetworkIdentity>();
-        UnityEngine.Debug.LogWarning(identity);
+        Debug.LogWarning(identity);
         // The weapon's authority goes to the connection owning this player, so that client can
         // send commands for it.
         eqWeapon.gameObject.GetComponent<NetworkIdentity>().AssignClientAuthority(identity.connectionToClient);
@@ -264,7 +263,7 @@ public partial class ActiveWeapon : NetworkBehaviour
     [ClientRpc]
     void RpcOnObjectSpawned(GameObject spawnedObject)
     {
-        Debug.Log($"Object spawned on clients!");
+        Debug.Log("Object spawned on clients!");
         
 
         Debug.Log(weaponSlots[0]);

@@ -18,8 +18,7 @@ public class RaycastWeapon : NetworkBehaviour
             time = 0f;
             this.initialPosition = initialPosition;
             this.initialVelocity = initialVelocity;
-            var tracer1 = Instantiate(tracer, initialPosition, Quaternion.identity);
-            this.tracer = tracer1;
+            this.tracer = Instantiate(tracer, initialPosition, Quaternion.identity);
             this.tracer.transform.position = initialPosition;
             this.tracer.transform.rotation = Quaternion.LookRotation(initialVelocity.normalized);
         }
