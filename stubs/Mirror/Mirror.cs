@@ -87,18 +87,13 @@ namespace Mirror
             UnityEngine.Object.Destroy(obj);
         }
 
-        public static bool AddPlayerForConnection(NetworkConnectionToClient conn, GameObject player)
+        // Only StartHost calls it, with a fresh connection.
+        public static void AddPlayerForConnection(NetworkConnectionToClient conn, GameObject player)
         {
-            if (conn.identity)
-            {
-                Debug.LogError($"AddPlayerForConnection: connection already has player {conn.identity.gameObject.name}");
-                return false;
-            }
             NetworkIdentity identity = player.GetComponent<NetworkIdentity>();
             conn.identity = identity;
             identity.connectionToClient = conn;
             Spawn(player);
-            return true;
         }
     }
 
